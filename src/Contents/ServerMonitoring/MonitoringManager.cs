@@ -1,0 +1,243 @@
+using System;
+using System.Diagnostics;
+using System.Management;
+using System.Collections.Generic;
+using System.Linq;
+
+using LOG = CommonLib.Control.NVRUtil;
+
+namespace DllHealthChkMan.Contents.ServerMonitoring
+{
+    /// <summary>
+    /// Common base for each monitored item: its type and its display or counter-instance name.
+    /// </summary>
+    public abstract class PerformanceMonitor
+    {
+        public PERFORMANCE_MONITOR_TYPE m_nType;
+        public string m_nStrName;
+
+        public void SetType(PERFORMANCE_MONITOR_TYPE type) { m_nType = type; }
+    }
+
+    public class ServerPerformanceMonitor : PerformanceMonitor
+    {
+        private PerformanceCounter m_CPUCounter = null;
+        private PerformanceCounter m_AvailableMemoryCounter = null;
+        public uint m_nTotalMemoryMB;
+
+        public ServerPerformanceMonitor()
+        {
+            SetType(PERFORMANCE_MONITOR_TYPE.SERVER);
+            m_nStrName = "Recording Server";
+
+            try
+            {
+                m_CPUCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                // The first NextValue on a rate counter returns 0 and only sets the baseline, so
+                // this call primes it. Every monitor below does the same.
+                m_CPUCounter.NextValue();
+                m_AvailableMemoryCounter = new PerformanceCounter("Memory", "Available MBytes");
+                m_AvailableMemoryCounter.NextValue();
+
+                // MaxCapacity is in KB, so it is divided by 1024 below. Only the first non-null
+                // array is used.
+                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT MaxCapacity FROM Win32_PhysicalMemoryArray");
+
+                foreach (ManagementObject mo in mos.Get())
+                {
+                    if (mo != null)
+                    {
+                        uint nTotalMemoryKB = Convert.ToUInt32(mo.Properties["MaxCapacity"].Value);
+                        m_nTotalMemoryMB = nTotalMemoryKB / 1024;
+                        break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: ServerPerformanceMonitor() Error - {0}", ex.ToString()));
+            }
+        }
+
+        public void Update(ref CommonLib.Control.MonitoringServerInfo serverInfo)
+        {
+            try
+            {
+                serverInfo.m_nCPU = Convert.ToUInt32(m_CPUCounter.NextValue());
+
+                uint nAvailableMBytes = Convert.ToUInt32(m_AvailableMemoryCounter.NextValue());
+                // Used memory is total minus available. This is unsigned, so if available ever
+                // exceeds total the result wraps.
+                serverInfo.m_nMemory = m_nTotalMemoryMB - nAvailableMBytes;
+                serverInfo.m_nTotalMemory = m_nTotalMemoryMB;
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: ServerPerformanceMonitor::Update() Error - {0}", ex.ToString()));
+            }
+        }
+    }
+
+    public class AppPerformanceMonitor : PerformanceMonitor
+    {
+        private PerformanceCounter m_ProcessCPUCounter = null;
+        private PerformanceCounter m_ProcessVirtualBytesCounter = null;
+        private PerformanceCounter m_ProcessWorkingSetPrivateCounter = null;
+
+        /// <summary>
+        /// strName must match a "Process" counter instance name. A failure is only logged, and the
+        /// counters then stay null.
+        /// </summary>
+        public AppPerformanceMonitor(string strName)
+        {
+            SetType(PERFORMANCE_MONITOR_TYPE.APP);
+            m_nStrName = strName;
+
+            try
+            {
+                m_ProcessCPUCounter = new PerformanceCounter("Process", "% Processor Time", strName);
+                m_ProcessCPUCounter.NextValue();
+                m_ProcessVirtualBytesCounter = new PerformanceCounter("Process", "Virtual Bytes", strName);
+                m_ProcessVirtualBytesCounter.NextValue();
+                m_ProcessWorkingSetPrivateCounter = new PerformanceCounter("Process", "Working Set - Private", strName);
+                m_ProcessWorkingSetPrivateCounter.NextValue();
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: AppPerformanceMonitor() Error - {0}", ex.ToString()));
+            }
+        }
+
+        public void Update(ref CommonLib.Control.MonitoringAppInfo appInfo)
+        {
+            try
+            {
+                appInfo.m_strName = m_nStrName;
+                appInfo.m_nCPU = Convert.ToUInt32(m_ProcessCPUCounter.NextValue());
+                // Bytes are divided twice by 1024 to give MB; 3,145,728 bytes becomes 3.
+                appInfo.m_nVirtualBytes = Convert.ToUInt32(m_ProcessVirtualBytesCounter.NextValue() / 1024 / 1024);
+                appInfo.m_nWorkingSetPrivate = Convert.ToUInt32(m_ProcessWorkingSetPrivateCounter.NextValue() / 1024 / 1024);
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: AppPerformanceMonitor::Update() Error - {0}", ex.ToString()));
+            }
+        }
+    }
+
+    public class DiskPerformanceMonitor : PerformanceMonitor
+    {
+        private PerformanceCounter m_DiskAvgBytesReadCounter = null;
+        private PerformanceCounter m_DiskAvgBytesWriteCounter = null;
+        private PerformanceCounter m_DiskAvgReadQueueLengthCounter = null;
+        private PerformanceCounter m_DiskAvgWriteQueueLengthCounter = null;
+        private PerformanceCounter m_DiskAvgSecReadCounter = null;
+        private PerformanceCounter m_DiskAvgSecWriteCounter = null;
+
+        /// <summary>
+        /// strName is a LogicalDisk instance such as "C:", and it is also matched against
+        /// DriveInfo.Name below.
+        /// </summary>
+        public DiskPerformanceMonitor(string strName)
+        {
+            SetType(PERFORMANCE_MONITOR_TYPE.DISK);
+            m_nStrName = strName;
+
+            try
+            {
+                m_DiskAvgBytesReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Read", m_nStrName);
+                m_DiskAvgBytesReadCounter.NextValue();
+                m_DiskAvgBytesWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Write", m_nStrName);
+                m_DiskAvgBytesWriteCounter.NextValue();
+                m_DiskAvgReadQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Read Queue Length", m_nStrName);
+                m_DiskAvgReadQueueLengthCounter.NextValue();
+                m_DiskAvgWriteQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Write Queue Length", m_nStrName);
+                m_DiskAvgWriteQueueLengthCounter.NextValue();
+                m_DiskAvgSecReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Read", m_nStrName);
+                m_DiskAvgSecReadCounter.NextValue();
+                m_DiskAvgSecWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Write", m_nStrName);
+                m_DiskAvgSecWriteCounter.NextValue();
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: DiskPerformanceMonitor() Error - {0}", ex.ToString()));
+            }
+        }
+
+        public void Update(ref CommonLib.Control.MonitoringDiskInfo diskInfo)
+        {
+            try
+            {
+                // ':' is trimmed, so the reported name "C:" becomes "C".
+                diskInfo.m_strName = m_nStrName.Trim(':');
+                diskInfo.m_nAvgDiskBytesRead = m_DiskAvgBytesReadCounter.NextValue();
+                diskInfo.m_nAvgDiskBytesWrite = m_DiskAvgBytesWriteCounter.NextValue();
+                diskInfo.m_nAvgDiskReadQueueLength = m_DiskAvgReadQueueLengthCounter.NextValue();
+                diskInfo.m_nAvgDiskWriteQueueLength = m_DiskAvgWriteQueueLengthCounter.NextValue();
+                diskInfo.m_nAvgDiskSecRead = m_DiskAvgSecReadCounter.NextValue();
+                diskInfo.m_nAvgDiskSecWrite = m_DiskAvgSecWriteCounter.NextValue();
+
+                System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
+                // First throws if no drive name contains m_nStrName. The catch below logs this,
+                // leaving the space fields unchanged.
+                System.IO.DriveInfo drive = drives.First(x => x.Name.Contains(m_nStrName));
+
+                if (drive != null)
+                {
+                    // Bytes are converted to MB.
+                    diskInfo.m_nTotalSpace = drive.TotalSize / 1024 / 1024;
+                    diskInfo.m_nFreeSpace = drive.TotalFreeSpace / 1024 / 1024;
+                }
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: DiskPerformanceMonitor::Update() Error - {0}", ex.ToString()));
+            }
+        }
+    }
+
+    public class NicPerformanceMonitor : PerformanceMonitor
+    {
+        private PerformanceCounter m_NetworkBytesSentCounter = null;
+        private PerformanceCounter m_NetworkBytesReceivedCounter = null;
+        private double m_nMaxSpeed;
+
+        /// <summary>
+        /// strName must be a "Network Interface" counter instance; nMaxSpeed is passed through
+        /// unchanged.
+        /// </summary>
+        public NicPerformanceMonitor(string strName, double nMaxSpeed)
+        {
+            SetType(PERFORMANCE_MONITOR_TYPE.NIC);
+            m_nStrName = strName;
+            m_nMaxSpeed = nMaxSpeed;
+
+            try
+            {
+                m_NetworkBytesSentCounter = new PerformanceCounter("Network Interface", "Bytes Sent/sec", m_nStrName);
+                m_NetworkBytesSentCounter.NextValue();
+                m_NetworkBytesReceivedCounter = new PerformanceCounter("Network Interface", "Bytes Received/sec", m_nStrName);
+                m_NetworkBytesReceivedCounter.NextValue();
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: NicPerformanceMonitor() Error - {0}", ex.ToString()));
+            }
+        }
+
+        public void Update(ref CommonLib.Control.MonitoringNicInfo nicInfo)
+        {
+            try
+            {
+                nicInfo.m_strName = m_nStrName;
+                nicInfo.m_nMaxSpeed = m_nMaxSpeed;
+                nicInfo.m_nBytesSent = m_NetworkBytesSentCounter.NextValue();
+                nicInfo.m_nBytesReceived = m_NetworkBytesReceivedCounter.NextValue();
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: NicPerformanceMonitor::Update() Error - {0}", ex.ToString()));
+            }
+        }
+    }
+}
