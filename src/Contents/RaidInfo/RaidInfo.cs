@@ -45,6 +45,19 @@ namespace DllHealthChkMan.Contents.RaidInfo
         }
     }
 
+    /// <summary>
+    /// One RAID controller vendor: it takes the volume map, reports its drive groups and says
+    /// whether its controller is present.
+    /// </summary>
+    public interface RaidVendorInfo
+    {
+        void SetDiskVolumeInfo(List<DiskVolumeInfo> InfoList);
+
+        List<RaidDriveGroupInfo> GetCurrentRaidDriveGroupInfo();
+
+        bool IsExist();
+    }
+
     public class DiskVolumeInfo
     {
         public int scsiTargetId;

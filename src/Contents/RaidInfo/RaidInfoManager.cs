@@ -9,7 +9,6 @@ using Microsoft.Win32;
 
 using CommonLib;
 using CommonLib.Control;
-using CommonLib.OSD;
 
 using DllMstrSysMan;
 

@@ -3,11 +3,137 @@ using System.Diagnostics;
 using System.Management;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading;
+
+using CommonLib.Control;
 
 using LOG = CommonLib.Control.NVRUtil;
 
 namespace DllHealthChkMan.Contents.ServerMonitoring
 {
+    public enum PERFORMANCE_MONITOR_TYPE
+    {
+        SERVER,
+        APP,
+        DISK,
+        NIC
+    }
+
+    /// <summary>
+    /// Watches the server, the host's own process, each fixed disk and each NIC that is up, and
+    /// once a second while started gathers their figures into a new MonitoringServerInfo.
+    /// </summary>
+    public class MonitoringManager
+    {
+        private const int UPDATE_INTERVAL = 1000;
+
+        private List<PerformanceMonitor> m_lstMonitor;
+        private System.Threading.Timer m_UpdateTimer;
+        private MonitoringServerInfo m_CurrentServerInfo;
+
+        public MonitoringManager()
+        {
+            m_lstMonitor = new List<PerformanceMonitor>();
+            m_lstMonitor.Add(new ServerPerformanceMonitor());
+            // Windows names a Process counter instance after the process name without ".exe".
+            m_lstMonitor.Add(new AppPerformanceMonitor(Process.GetCurrentProcess().ProcessName));
+
+            try
+            {
+                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT Name FROM Win32_LogicalDisk WHERE DriveType = 3");
+
+                foreach (ManagementObject mo in mos.Get())
+                {
+                    m_lstMonitor.Add(new DiskPerformanceMonitor((string)mo["Name"]));
+                }
+            }
+            catch (Exception ex)
+            {
+                LOG.OutputDebugString(LOG.LogLevel.ERROR, this, string.Format("### DllHealthChkMan:: MonitoringManager() Error - {0}", ex.ToString()));
+            }
+
+            foreach (NICInfo nicInfo in GetNICInfo())
+            {
+                m_lstMonitor.Add(new NicPerformanceMonitor(nicInfo.strNICInstanceName, nicInfo.nMaxSpeed));
+            }
+
+            m_UpdateTimer = new System.Threading.Timer(UpdateTimer_Elapsed);
+        }
+
+        /// <summary>
+        /// Each NIC that is up and not loopback, under its Network Interface instance name: the
+        /// description with ( ) # / \ replaced by [ ] _ _ _, as Windows names them.
+        /// </summary>
+        private List<NICInfo> GetNICInfo()
+        {
+            List<NICInfo> lstNICInfo = new List<NICInfo>();
+
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                    continue;
+
+                NICInfo nicInfo = new NICInfo();
+                nicInfo.strNICInstanceName = nic.Description.Replace('(', '[').Replace(')', ']').Replace('#', '_').Replace('/', '_').Replace('\\', '_');
+                nicInfo.nMaxSpeed = nic.Speed;
+                lstNICInfo.Add(nicInfo);
+            }
+
+            return lstNICInfo;
+        }
+
+        private void UpdateTimer_Elapsed(Object sender)
+        {
+            MonitoringServerInfo serverInfo = new MonitoringServerInfo();
+
+            foreach (PerformanceMonitor monitor in m_lstMonitor)
+            {
+                switch (monitor.m_nType)
+                {
+                    case PERFORMANCE_MONITOR_TYPE.SERVER:
+                        ((ServerPerformanceMonitor)monitor).Update(ref serverInfo);
+                        break;
+                    case PERFORMANCE_MONITOR_TYPE.APP:
+                        MonitoringAppInfo appInfo = new MonitoringAppInfo();
+                        ((AppPerformanceMonitor)monitor).Update(ref appInfo);
+                        serverInfo.m_lstAppInfo.Add(appInfo);
+                        break;
+                    case PERFORMANCE_MONITOR_TYPE.DISK:
+                        MonitoringDiskInfo diskInfo = new MonitoringDiskInfo();
+                        ((DiskPerformanceMonitor)monitor).Update(ref diskInfo);
+                        serverInfo.m_lstDiskInfo.Add(diskInfo);
+                        break;
+                    case PERFORMANCE_MONITOR_TYPE.NIC:
+                        MonitoringNicInfo nicInfo = new MonitoringNicInfo();
+                        ((NicPerformanceMonitor)monitor).Update(ref nicInfo);
+                        serverInfo.m_lstNicInfo.Add(nicInfo);
+                        break;
+                }
+            }
+
+            m_CurrentServerInfo = serverInfo;
+        }
+
+        /// <summary>
+        /// The figures of the last update, or null before the first one.
+        /// </summary>
+        public MonitoringServerInfo GetCurrentServerInfo()
+        {
+            return m_CurrentServerInfo;
+        }
+
+        public void StartService()
+        {
+            m_UpdateTimer.Change(UPDATE_INTERVAL, UPDATE_INTERVAL);
+        }
+
+        public void StopService()
+        {
+            m_UpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+    }
+
     /// <summary>
     /// Common base for each monitored item: its type and its display or counter-instance name.
     /// </summary>

@@ -1,0 +1,139 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+
+using CommonLib;
+using CommonLib.Control;
+using DllHealthChkMan.Contents.IOBandwidth;
+using Xunit;
+
+namespace DllHealthChkMan.Tests
+{
+    public class HealthChkManagerTests : IClassFixture<ManagerFixture>
+    {
+        private readonly ManagerFixture m_Fixture;
+
+        public HealthChkManagerTests(ManagerFixture fixture)
+        {
+            m_Fixture = fixture;
+        }
+
+        private RequestObj Request(REQ_TYPE command)
+        {
+            RequestObj reqObj = new RequestObj { m_nCommand = command, ManType = MAN_TYPE.SYSTEM };
+            Assert.Equal(0, m_Fixture.Manager.Request(reqObj));
+            return reqObj;
+        }
+
+        [Fact]
+        public void ManagerStartsAndStops()
+        {
+            Assert.NotNull(m_Fixture.Manager);
+            Assert.Equal(0, m_Fixture.Manager.StartService());
+            Assert.Equal(0, m_Fixture.Manager.StopService());
+        }
+
+        [Fact]
+        public void RaidInfoIsParsedFromMegaCliOutput()
+        {
+            RaidDriveGroupInfo[] groups = Request(REQ_TYPE.REQ_GET_RAID_INFO).m_lstData.Cast<RaidDriveGroupInfo>().ToArray();
+
+            Assert.Equal(new[] { 0, 1 }, groups.Select(x => x.m_nIndex));
+            Assert.Equal(new[] { Tuple.Create(0, INTEL_RAID_VIRTUAL_STATUS._DEGRADED, 2u) }, VirtualDisks(groups[0]));
+            Assert.Equal(new[] { Tuple.Create(1, INTEL_RAID_VIRTUAL_STATUS._OPTIMAL, 2u) }, VirtualDisks(groups[1]));
+            Assert.Equal(new[] { Tuple.Create(0, INTEL_RAID_PHYSICAL_STATUS._ONLINE), Tuple.Create(1, INTEL_RAID_PHYSICAL_STATUS._REBUILD) }, PhysicalDisks(groups[0]));
+            Assert.Equal(new[] { Tuple.Create(2, INTEL_RAID_PHYSICAL_STATUS._ONLINE), Tuple.Create(3, INTEL_RAID_PHYSICAL_STATUS._ONLINE) }, PhysicalDisks(groups[1]));
+        }
+
+        private static Tuple<int, INTEL_RAID_VIRTUAL_STATUS, uint>[] VirtualDisks(RaidDriveGroupInfo group)
+        {
+            return group.m_lstVirtualDisk.Select(x => Tuple.Create(x.m_nTargetID, x.m_nStatus, x.m_nPort)).ToArray();
+        }
+
+        private static Tuple<int, INTEL_RAID_PHYSICAL_STATUS>[] PhysicalDisks(RaidDriveGroupInfo group)
+        {
+            return group.m_lstPhysicalDisk.Select(x => Tuple.Create(x.m_nSlotNumber, x.m_nStatus)).ToArray();
+        }
+
+        [Fact]
+        public void RaidPollReportsStatusErrorAndFailedRebuild()
+        {
+            // The first pass, a second after the start, finds a disk rebuilding: not online.
+            Assert.True(m_Fixture.WaitForEvent(0, "RAID_STATUS_INFO param[0] data[2]", 5000));
+            Assert.True(m_Fixture.WaitForEvent(0, "RAID_ERROR param[0] data[2]", 5000));
+
+            int from = m_Fixture.Events().Length;
+            File.WriteAllText("showSummary.log", ManagerFixture.ShowSummary("Failed"));
+            try
+            {
+                Assert.True(m_Fixture.WaitForEvent(from, "RAID_REBUILD_FAILED", 12000));
+            }
+            finally
+            {
+                File.WriteAllText("showSummary.log", ManagerFixture.ShowSummary("Rebuild"));
+            }
+        }
+
+        [Fact]
+        public void MonitoringServerInfoHoldsServerDiskAndNicFigures()
+        {
+            m_Fixture.Manager.StartService();
+            try
+            {
+                System.Threading.Thread.Sleep(1500);
+                MonitoringServerInfo info = (MonitoringServerInfo)Request(REQ_TYPE.REQ_GET_MONITORING_SERVER_INFO).m_lstData.Single();
+
+                Assert.Equal(16384u, info.m_nTotalMemory);
+                Assert.Equal(16384u - ManagerFixture.AvailableMBytes, info.m_nMemory);
+                Assert.Equal(Process.GetCurrentProcess().ProcessName, info.m_lstAppInfo.Single().m_strName);
+                Assert.Equal(new[] { "C", "D" }, info.m_lstDiskInfo.Select(x => x.m_strName));
+                foreach (MonitoringDiskInfo disk in info.m_lstDiskInfo)
+                {
+                    Assert.Equal(ManagerFixture.DiskCounters.Select(x => (float)x), new[] { disk.m_nAvgDiskBytesRead, disk.m_nAvgDiskBytesWrite,
+                        disk.m_nAvgDiskReadQueueLength, disk.m_nAvgDiskWriteQueueLength, disk.m_nAvgDiskSecRead, disk.m_nAvgDiskSecWrite });
+                }
+                Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Count(x => x.OperationalStatus == OperationalStatus.Up
+                    && x.NetworkInterfaceType != NetworkInterfaceType.Loopback), info.m_lstNicInfo.Count);
+            }
+            finally
+            {
+                m_Fixture.Manager.StopService();
+            }
+        }
+
+        [Fact]
+        public void AcceptInputServesSystemRequestsOnly()
+        {
+            RequestObj reqObj = new RequestObj { m_nCommand = REQ_TYPE.REQ_GET_RAID_INFO, ManType = MAN_TYPE.SYSTEM };
+            Assert.Equal(0, m_Fixture.Manager.AcceptInput(reqObj));
+            Assert.Equal(2, reqObj.m_lstData.Count);
+
+            RequestObj otherObj = new RequestObj { m_nCommand = REQ_TYPE.REQ_GET_RAID_INFO, ManType = MAN_TYPE.END };
+            Assert.Equal(-1, m_Fixture.Manager.AcceptInput(otherObj));
+            Assert.Empty(otherObj.m_lstData);
+        }
+
+        [Fact]
+        public void BandwidthSamplerAveragesTheLastCycle()
+        {
+            if (!PerformanceCounterCategory.Exists("PhysicalDisk"))
+            {
+                CounterCreationDataCollection creationData = new CounterCreationDataCollection();
+                creationData.Add(new CounterCreationData("Disk Write Bytes/sec", "", PerformanceCounterType.NumberOfItems64));
+                PerformanceCounterCategory.Create("PhysicalDisk", "", PerformanceCounterCategoryType.MultiInstance, creationData);
+            }
+            PerformanceCounter writer = new PerformanceCounter("PhysicalDisk", "Disk Write Bytes/sec", "0 C:", false);
+            PDriveBandwidthInfo info = new PDriveBandwidthInfo("0 C:", 2);
+
+            Assert.Equal("C:", info.GetDriveName());
+            foreach (long sample in new long[] { 1000, 200, 400 })
+            {
+                writer.RawValue = sample;
+                Assert.Equal(RET_TYPE.RET_SUCCESS, info.UpdateInfo());
+            }
+            Assert.Equal(300, info.GetWriteAverage());
+        }
+    }
+}
