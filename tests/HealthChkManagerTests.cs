@@ -3,10 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 using CommonLib;
 using CommonLib.Control;
 using DllHealthChkMan.Contents.IOBandwidth;
+using DllHealthChkMan.Contents.WM;
 using Xunit;
 
 namespace DllHealthChkMan.Tests
@@ -113,6 +117,56 @@ namespace DllHealthChkMan.Tests
             RequestObj otherObj = new RequestObj { m_nCommand = REQ_TYPE.REQ_GET_RAID_INFO, ManType = MAN_TYPE.END };
             Assert.Equal(-1, m_Fixture.Manager.AcceptInput(otherObj));
             Assert.Empty(otherObj.m_lstData);
+        }
+
+        private string[] DiskEventsAfter(int from)
+        {
+            return m_Fixture.Events().Skip(from).Where(x => x.Contains("DISK_")).ToArray();
+        }
+
+        [Fact]
+        public void DriveChangeEventReportsScsiDrivesAddedAndRemoved()
+        {
+            const string scsiDriveE =
+                "Win32_DiskDrive DeviceID=PHYSICALDRIVE2 InterfaceType=SCSI SCSIBus=0 SCSIPort=2 SCSITargetId=1\n" +
+                "Win32_DiskPartition DeviceID=Disk#2,Partition#0 Drive=PHYSICALDRIVE2\n" +
+                "Win32_LogicalDisk DeviceID=E: Name=E: DriveType=3 Partition=Disk#2,Partition#0\n";
+            int from = m_Fixture.Events().Length;
+
+            File.WriteAllText("wmi.txt", ManagerFixture.Wmi + scsiDriveE);
+            m_Fixture.Manager.driveChangeEvent();
+            File.WriteAllText("wmi.txt", ManagerFixture.Wmi);
+            m_Fixture.Manager.driveChangeEvent();
+            m_Fixture.Manager.driveChangeEvent();
+
+            Assert.Equal(new[] { "MstrSysManager::OnEvent DISK_ADDED param[16] data[0]", "MstrSysManager::OnEvent DISK_REMOVED param[16] data[0]" }, DiskEventsAfter(from));
+        }
+
+        [Fact]
+        public void DeviceMessagesReportANewFixedDriveOnce()
+        {
+            Form window = Application.OpenForms.Cast<Form>().Single(x => x.GetType().Name == "WMManager");
+            DEV_BROADCAST_VOLUME volume = new DEV_BROADCAST_VOLUME { dbcv_size = Marshal.SizeOf(typeof(DEV_BROADCAST_VOLUME)), dbcv_devicetype = 2, dbcv_unitmask = 1 << 5 };
+            IntPtr lParam = Marshal.AllocHGlobal(volume.dbcv_size);
+            Marshal.StructureToPtr(volume, lParam, false);
+            Action<DBT> deliver = dbt => typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(window, new object[] { Message.Create(window.Handle, (int)WM.DEVICECHANGE, (IntPtr)dbt, lParam) });
+            int from = m_Fixture.Events().Length;
+
+            File.WriteAllText("wmi.txt", ManagerFixture.Wmi + "Win32_LogicalDisk DeviceID=F: Name=F: DriveType=3\n");
+            try
+            {
+                deliver(DBT.DBT_DEVICEARRIVAL);
+                deliver(DBT.DBT_DEVICEARRIVAL);
+                deliver(DBT.DBT_DEVICEREMOVECOMPLETE);
+            }
+            finally
+            {
+                File.WriteAllText("wmi.txt", ManagerFixture.Wmi);
+                Marshal.FreeHGlobal(lParam);
+            }
+
+            Assert.Equal(new[] { "MstrSysManager::OnEvent DISK_ADDED param[32] data[0]", "MstrSysManager::OnEvent DISK_REMOVED param[32] data[0]" }, DiskEventsAfter(from));
         }
 
         [Fact]

@@ -32,6 +32,8 @@ namespace DllHealthChkMan.SystemControls
             // Taking this baseline at construction lets the first OnDriveChange compare against
             // the drives present at startup.
             m_lstSCSIDrive = MSLib.Units.NVRUtil.GetCurrentSCSIDrive();
+            m_WMMagager = new WMManager();
+            m_WMMagager.Event += m_WMMagager_Event;
         }
 
         private void m_WMMagager_Event(Message msg, int driveIndex)
