@@ -62,6 +62,20 @@ namespace DllHealthChkMan.Tests
         }
 
         [Fact]
+        public void RaidInfoWithoutSuccessExitCodeHasNoGroups()
+        {
+            File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply.Replace("Exit Code: 0x00", "Exit Code: 0x01"));
+            try
+            {
+                Assert.Empty(Request(REQ_TYPE.REQ_GET_RAID_INFO).m_lstData);
+            }
+            finally
+            {
+                File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply);
+            }
+        }
+
+        [Fact]
         public void RaidPollReportsStatusErrorAndFailedRebuild()
         {
             // The first pass, a second after the start, finds a disk rebuilding: not online.
@@ -146,24 +160,31 @@ namespace DllHealthChkMan.Tests
         public void DeviceMessagesReportANewFixedDriveOnce()
         {
             Form window = Application.OpenForms.Cast<Form>().Single(x => x.GetType().Name == "WMManager");
-            DEV_BROADCAST_VOLUME volume = new DEV_BROADCAST_VOLUME { dbcv_size = Marshal.SizeOf(typeof(DEV_BROADCAST_VOLUME)), dbcv_devicetype = 2, dbcv_unitmask = 1 << 5 };
-            IntPtr lParam = Marshal.AllocHGlobal(volume.dbcv_size);
-            Marshal.StructureToPtr(volume, lParam, false);
-            Action<DBT> deliver = dbt => typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(window, new object[] { Message.Create(window.Handle, (int)WM.DEVICECHANGE, (IntPtr)dbt, lParam) });
+            Action<DBT, int> deliver = (dbt, unitMask) =>
+            {
+                DEV_BROADCAST_VOLUME volume = new DEV_BROADCAST_VOLUME { dbcv_size = Marshal.SizeOf(typeof(DEV_BROADCAST_VOLUME)), dbcv_devicetype = 2, dbcv_unitmask = unitMask };
+                IntPtr lParam = Marshal.AllocHGlobal(volume.dbcv_size);
+                Marshal.StructureToPtr(volume, lParam, false);
+                typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(window, new object[] { Message.Create(window.Handle, (int)WM.DEVICECHANGE, (IntPtr)dbt, lParam) });
+                Marshal.FreeHGlobal(lParam);
+            };
             int from = m_Fixture.Events().Length;
 
-            File.WriteAllText("wmi.txt", ManagerFixture.Wmi + "Win32_LogicalDisk DeviceID=F: Name=F: DriveType=3\n");
+            File.WriteAllText("wmi.txt", ManagerFixture.Wmi + "Win32_LogicalDisk DeviceID=F: Name=F: DriveType=3\n" +
+                "Win32_LogicalDisk DeviceID=G: Name=G: DriveType=2\n");
             try
             {
-                deliver(DBT.DBT_DEVICEARRIVAL);
-                deliver(DBT.DBT_DEVICEARRIVAL);
-                deliver(DBT.DBT_DEVICEREMOVECOMPLETE);
+                deliver(DBT.DBT_DEVICEARRIVAL, 1 << 5);
+                deliver(DBT.DBT_DEVICEARRIVAL, 1 << 5);
+                deliver(DBT.DBT_DEVICEREMOVECOMPLETE, 1 << 5);
+                // A removable drive is no local disk, and a drive never added is not removed.
+                deliver(DBT.DBT_DEVICEARRIVAL, 1 << 6);
+                deliver(DBT.DBT_DEVICEREMOVECOMPLETE, 1 << 6);
             }
             finally
             {
                 File.WriteAllText("wmi.txt", ManagerFixture.Wmi);
-                Marshal.FreeHGlobal(lParam);
             }
 
             Assert.Equal(new[] { "MstrSysManager::OnEvent DISK_ADDED param[32] data[0]", "MstrSysManager::OnEvent DISK_REMOVED param[32] data[0]" }, DiskEventsAfter(from));
