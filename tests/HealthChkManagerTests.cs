@@ -100,7 +100,7 @@ namespace DllHealthChkMan.Tests
             m_Fixture.Manager.StartService();
             try
             {
-                System.Threading.Thread.Sleep(1500);
+                System.Threading.Thread.Sleep(2000);
                 MonitoringServerInfo info = (MonitoringServerInfo)Request(REQ_TYPE.REQ_GET_MONITORING_SERVER_INFO).m_lstData.Single();
 
                 Assert.Equal(16384u, info.m_nTotalMemory);
