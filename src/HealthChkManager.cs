@@ -78,8 +78,8 @@ namespace DllHealthChkMan
         }
 
         /// <summary>
-        /// Only SYSTEM inputs are accepted, returning 0; any other type returns -1. Each accepted
-        /// call adds the sink to m_lstInputSink again.
+        /// Only SYSTEM inputs are accepted, returning 0; any other type returns -1. The sink is
+        /// added to m_lstInputSink only when it is not there yet.
         /// </summary>
         public override int AcceptInput(IManInput Input)
         {
@@ -87,7 +87,8 @@ namespace DllHealthChkMan
 
             if (manType == MAN_TYPE.SYSTEM)
             {
-                m_lstInputSink.Add(m_ISysManSink);
+                if (!m_lstInputSink.Contains(m_ISysManSink))
+                    m_lstInputSink.Add(m_ISysManSink);
                 m_ISysManSink.AcceptInput(Input);
             }
             else

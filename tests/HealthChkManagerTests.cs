@@ -49,6 +49,19 @@ namespace DllHealthChkMan.Tests
             Assert.Equal(new[] { Tuple.Create(1, INTEL_RAID_VIRTUAL_STATUS._OPTIMAL, 2u) }, VirtualDisks(groups[1]));
             Assert.Equal(new[] { Tuple.Create(0, INTEL_RAID_PHYSICAL_STATUS._ONLINE), Tuple.Create(1, INTEL_RAID_PHYSICAL_STATUS._REBUILD) }, PhysicalDisks(groups[0]));
             Assert.Equal(new[] { Tuple.Create(2, INTEL_RAID_PHYSICAL_STATUS._ONLINE), Tuple.Create(3, INTEL_RAID_PHYSICAL_STATUS._ONLINE) }, PhysicalDisks(groups[1]));
+
+            // A second enclosure whose slots are numbered like the first one's.
+            File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply.Replace("Enclosure Device ID: 252\nSlot Number: 2", "Enclosure Device ID: 253\nSlot Number: 0")
+                .Replace("Enclosure Device ID: 252\nSlot Number: 3", "Enclosure Device ID: 253\nSlot Number: 1"));
+            try
+            {
+                groups = Request(REQ_TYPE.REQ_GET_RAID_INFO).m_lstData.Cast<RaidDriveGroupInfo>().ToArray();
+                Assert.Equal(new[] { new[] { 0, 1 }, new[] { 0, 1 } }, groups.Select(x => x.m_lstPhysicalDisk.Select(y => y.m_nSlotNumber)));
+            }
+            finally
+            {
+                File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply);
+            }
         }
 
         private static Tuple<int, INTEL_RAID_VIRTUAL_STATUS, uint>[] VirtualDisks(RaidDriveGroupInfo group)
@@ -87,9 +100,16 @@ namespace DllHealthChkMan.Tests
             try
             {
                 Assert.True(m_Fixture.WaitForEvent(from, "RAID_REBUILD_FAILED", 12000));
+
+                // Group 0 gains a disk while a disk of group 1 goes offline.
+                from = m_Fixture.Events().Length;
+                File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply.Replace("\n\nDISK GROUP: 1", "Physical Disk: 4\nSlot Number: 4\n\nDISK GROUP: 1"));
+                File.WriteAllText("showSummary.log", ManagerFixture.ShowSummary("Failed", "Offline"));
+                Assert.True(m_Fixture.WaitForEvent(from, "RAID_ERROR", 12000));
             }
             finally
             {
+                File.WriteAllText("cfgdsply.log", ManagerFixture.CfgDsply);
                 File.WriteAllText("showSummary.log", ManagerFixture.ShowSummary("Rebuild"));
             }
         }
@@ -160,15 +180,16 @@ namespace DllHealthChkMan.Tests
         public void DeviceMessagesReportANewFixedDriveOnce()
         {
             Form window = Application.OpenForms.Cast<Form>().Single(x => x.GetType().Name == "WMManager");
-            Action<DBT, int> deliver = (dbt, unitMask) =>
+            Action<DBT, int, int> deliverDevice = (dbt, deviceType, unitMask) =>
             {
-                DEV_BROADCAST_VOLUME volume = new DEV_BROADCAST_VOLUME { dbcv_size = Marshal.SizeOf(typeof(DEV_BROADCAST_VOLUME)), dbcv_devicetype = 2, dbcv_unitmask = unitMask };
+                DEV_BROADCAST_VOLUME volume = new DEV_BROADCAST_VOLUME { dbcv_size = Marshal.SizeOf(typeof(DEV_BROADCAST_VOLUME)), dbcv_devicetype = deviceType, dbcv_unitmask = unitMask };
                 IntPtr lParam = Marshal.AllocHGlobal(volume.dbcv_size);
                 Marshal.StructureToPtr(volume, lParam, false);
                 typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(window, new object[] { Message.Create(window.Handle, (int)WM.DEVICECHANGE, (IntPtr)dbt, lParam) });
                 Marshal.FreeHGlobal(lParam);
             };
+            Action<DBT, int> deliver = (dbt, unitMask) => deliverDevice(dbt, 2, unitMask);
             int from = m_Fixture.Events().Length;
 
             File.WriteAllText("wmi.txt", ManagerFixture.Wmi + "Win32_LogicalDisk DeviceID=F: Name=F: DriveType=3\n" +
@@ -181,6 +202,8 @@ namespace DllHealthChkMan.Tests
                 // A removable drive is no local disk, and a drive never added is not removed.
                 deliver(DBT.DBT_DEVICEARRIVAL, 1 << 6);
                 deliver(DBT.DBT_DEVICEREMOVECOMPLETE, 1 << 6);
+                // A port's broadcast has no unit mask, whatever its bytes there read as.
+                deliverDevice(DBT.DBT_DEVICEREMOVECOMPLETE, 3, 1 << 3);
             }
             finally
             {
@@ -190,8 +213,7 @@ namespace DllHealthChkMan.Tests
             Assert.Equal(new[] { "MstrSysManager::OnEvent DISK_ADDED param[32] data[0]", "MstrSysManager::OnEvent DISK_REMOVED param[32] data[0]" }, DiskEventsAfter(from));
         }
 
-        [Fact]
-        public void BandwidthSamplerAveragesTheLastCycle()
+        private static PerformanceCounter PhysicalDiskWriter()
         {
             if (!PerformanceCounterCategory.Exists("PhysicalDisk"))
             {
@@ -199,7 +221,32 @@ namespace DllHealthChkMan.Tests
                 creationData.Add(new CounterCreationData("Disk Write Bytes/sec", "", PerformanceCounterType.NumberOfItems64));
                 PerformanceCounterCategory.Create("PhysicalDisk", "", PerformanceCounterCategoryType.MultiInstance, creationData);
             }
-            PerformanceCounter writer = new PerformanceCounter("PhysicalDisk", "Disk Write Bytes/sec", "0 C:", false);
+            return new PerformanceCounter("PhysicalDisk", "Disk Write Bytes/sec", "0 C:", false);
+        }
+
+        [Fact]
+        public void BandwidthSettingsThatAreNoNumbersFallBackToDefaults()
+        {
+            PhysicalDiskWriter().RawValue = 500;
+            File.WriteAllText("MSInfo.ini", "[Common]\nHealthCheckInterval=one\n");
+            IOBandwidth bandwidth;
+            try
+            {
+                bandwidth = new IOBandwidth();
+            }
+            finally
+            {
+                File.Delete("MSInfo.ini");
+            }
+
+            System.Threading.Thread.Sleep(2500);
+            Assert.Equal(500, bandwidth.GetWriteAverageInfo(0));
+        }
+
+        [Fact]
+        public void BandwidthSamplerAveragesTheLastCycle()
+        {
+            PerformanceCounter writer = PhysicalDiskWriter();
             PDriveBandwidthInfo info = new PDriveBandwidthInfo("0 C:", 2);
 
             Assert.Equal("C:", info.GetDriveName());

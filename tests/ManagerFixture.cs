@@ -17,7 +17,9 @@ namespace DllHealthChkMan.Tests
     public sealed class ManagerFixture
     {
         public const string Wmi =
-            "Win32_PhysicalMemoryArray MaxCapacity=16777216\n" +
+            "Win32_PhysicalMemoryArray MaxCapacity=67108864\n" +
+            "Win32_PhysicalMemory Tag=PhysicalMemory0 Capacity=8589934592\n" +
+            "Win32_PhysicalMemory Tag=PhysicalMemory1 Capacity=8589934592\n" +
             "Win32_DiskDrive DeviceID=PHYSICALDRIVE0 InterfaceType=IDE\n" +
             "Win32_DiskPartition DeviceID=Disk#0,Partition#0 Drive=PHYSICALDRIVE0\n" +
             "Win32_LogicalDisk DeviceID=C: Name=C: DriveType=3 Partition=Disk#0,Partition#0\n" +
@@ -36,11 +38,11 @@ namespace DllHealthChkMan.Tests
             "Physical Disk Information:\nPhysical Disk: 2\nEnclosure Device ID: 252\nSlot Number: 2\nFirmware state: Online, Spun Up\n" +
             "Physical Disk: 3\nEnclosure Device ID: 252\nSlot Number: 3\nFirmware state: Online, Spun Up\n\nExit Code: 0x00\n";
 
-        public static string ShowSummary(string slot1State)
+        public static string ShowSummary(string slot1State, string slot3State = "Online")
         {
             return "Hardware\n        Controller\n                 ProductName       : Intel(R) RAID Controller RS3DC080(Bus 2, Dev 0)\n" +
                 "                 Status            : Optimal\n        PD\n" +
-                Disk(0, "Online") + Disk(1, slot1State) + Disk(2, "Online") + Disk(3, "Online") +
+                Disk(0, "Online") + Disk(1, slot1State) + Disk(2, "Online") + Disk(3, slot3State) +
                 "Storage\n       Virtual Drives\n" +
                 "                Virtual drive      : Target Id 0 ,VD name\n                State              : Degraded\n" +
                 "                Virtual drive      : Target Id 1 ,VD name\n                State              : Optimal\n\nExit Code: 0x00\n";

@@ -1,7 +1,7 @@
 // Stand-in for Windows' WMI (System.Management), which Mono does not implement; built only where
 // the OS is not Windows. It answers from wmi.txt in the working directory, read at each query, one
 // object a line: its WMI class, then Property=Value pairs separated by spaces. A value of digits
-// only is a uint, any other a string. No file means no objects.
+// only that fits a uint is a uint, any other a string. No file means no objects.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;

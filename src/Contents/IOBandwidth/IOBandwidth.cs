@@ -51,9 +51,9 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         }
 
         /// <summary>
-        /// Reads HealthCheckInterval in seconds and HealthCheckCycle as a sample count; empty or
-        /// non-positive values fall back to defaults, e.g. "5" gives a 5000 ms interval and "0"
-        /// gives 1000 ms.
+        /// Reads HealthCheckInterval in seconds and HealthCheckCycle as a sample count; empty,
+        /// non-numeric or non-positive values fall back to defaults, e.g. "5" gives a 5000 ms
+        /// interval and "0" gives 1000 ms.
         /// </summary>
         private void ChkVariableFromRegistry()
         {
@@ -65,7 +65,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                 
                 if(!strInt.Equals(""))
                 {
-                    tempVar = Convert.ToInt32(strInt);
+                    int.TryParse(strInt, out tempVar);
                     if(tempVar > 0)
                     {
                         // Setting is in seconds, so it is scaled by 1000 ms; a very large value
@@ -80,7 +80,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
 
                 if(!strCycle.Equals(""))
                 {
-                    tempVar = Convert.ToInt32(strCycle);
+                    int.TryParse(strCycle, out tempVar);
                     if(tempVar >0)
                     {
                         checkCycle = tempVar;
@@ -98,8 +98,8 @@ namespace DllHealthChkMan.Contents.IOBandwidth
             }
             catch(Exception e)
             {
-                // On a parse failure the method returns early, so whatever fields were not yet set
-                // stay zero; a zero cycle then reaches the average calculators and a zero interval
+                // On a failure the method returns early, so whatever fields were not yet set stay
+                // zero; a zero cycle then reaches the average calculators and a zero interval
                 // reaches the timer.
                 NVRUtil.OutputDebugString(INFO, this, "### DllHealthChkMan::ChkVariableFromRegistry() failed : " + e.Message);
                 return;
@@ -347,12 +347,10 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                         for(int i = 0; i< lstPDriveBandwidthInfo.Count(); i++)
                         {
                             // Counter instance names carry a disk number and a space before the
-                            // letters, e.g. "1 D: E:"; dropping the first two characters compares
-                            // against the stored trimmed name, which works only for single-digit
-                            // disk numbers.
+                            // letters, e.g. "1 D: E:"; they are trimmed as the stored name was.
                             if (strName.Contains(lstPDriveBandwidthInfo[i].GetDriveName())
                                 && (strName.Length > 2)
-                                && strName.Substring(2).Equals(lstPDriveBandwidthInfo[i].GetDriveName()))
+                                && strName.Trim('0','1','2','3','4','5','6','7','8','9').TrimStart().Equals(lstPDriveBandwidthInfo[i].GetDriveName()))
                             {
                                 bFind = true;
                                 bExist[i] = true;
@@ -371,6 +369,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                     {
                         if (!bExist[i])
                         {
+                            lstPDriveBandwidthInfo[i].Dispose();
                             lstPDriveBandwidthInfo.Remove(lstPDriveBandwidthInfo[i]);
                         }
                     }
@@ -471,6 +470,8 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         public String GetDriveName() { return driveName; }
 
         public void SetDriveName(String name) { driveName = name;}
+
+        public void Dispose() { m_performanceCounter.Dispose(); }
         
         public double GetWriteInfo() { return m_performanceCounter.NextValue(); }
         

@@ -188,9 +188,11 @@ namespace DllHealthChkMan.Contents.RaidInfo
             }
 
 
-            List<string> lstDiskGroup = lstOutput.FindAll(x => x.Contains("DISK GROUP:"));
-            List<string> lstLogicalLst = lstOutput.FindAll(x => x.Contains("Virtual Drive:"));
-            List<string> lstPhysicalLst = lstOutput.FindAll(x => x.Contains("Slot Number:"));
+            // The line numbers of the group, volume and disk lines, so that equal lines of two
+            // adapters or enclosures each keep their own place.
+            List<int> lstDiskGroup = Enumerable.Range(0, lstOutput.Count).Where(x => lstOutput[x].Contains("DISK GROUP:")).ToList();
+            List<int> lstLogicalLst = Enumerable.Range(0, lstOutput.Count).Where(x => lstOutput[x].Contains("Virtual Drive:")).ToList();
+            List<int> lstPhysicalLst = Enumerable.Range(0, lstOutput.Count).Where(x => lstOutput[x].Contains("Slot Number:")).ToList();
 
             // j and k are not reset per group, so every volume and disk line must appear in group
             // order; a line already passed is never looked at again.
@@ -202,9 +204,7 @@ namespace DllHealthChkMan.Contents.RaidInfo
             for (i = 0; i < lstDiskGroup.Count; i++)
             {
                 RaidDriveGroupInfo raidInfo = new RaidDriveGroupInfo();
-                // IndexOf finds the first equal line, so two identical "DISK GROUP:" lines would
-                // both map to the first position.
-                int thisLine = lstOutput.IndexOf(lstDiskGroup[i]);
+                int thisLine = lstDiskGroup[i];
                 // The last group has no next header, so 65535 stands in as its end; output longer
                 // than that would let later lines belong to no group.
                 int nextLine = UInt16.MaxValue;
@@ -212,18 +212,18 @@ namespace DllHealthChkMan.Contents.RaidInfo
                 //다음번쨰 디스크 그룹 시작 Line을 찾습니다. 찾지 못하면 Max값으로 설정합니다.
                 if (i < lstDiskGroup.Count - 1)
                 {
-                    nextLine = lstOutput.IndexOf(lstDiskGroup[i + 1]);
+                    nextLine = lstDiskGroup[i + 1];
                 }
 
                 //현재 Diskgroup의 정보값을 확인합니다.
-                raidInfo.m_nIndex = GetParseIntValue(lstDiskGroup[i]);
+                raidInfo.m_nIndex = GetParseIntValue(lstOutput[thisLine]);
 
                 raidInfo.m_nDeviceVendor = RAID_CONTROLLER_VENDOR._INTEL;
 
                 for (; j < lstLogicalLst.Count; j++)
                 {
-                    string testStr = lstLogicalLst[j];
-                    int testLine = lstOutput.IndexOf(testStr);
+                    string testStr = lstOutput[lstLogicalLst[j]];
+                    int testLine = lstLogicalLst[j];
                     if ((testLine > thisLine) && (testLine < nextLine))
                     {
                         if (testStr.Contains("Target Id:"))
@@ -248,8 +248,8 @@ namespace DllHealthChkMan.Contents.RaidInfo
 
                 for (; k < lstPhysicalLst.Count; k++)
                 {
-                    string testStr = lstPhysicalLst[k];
-                    int testLine = lstOutput.IndexOf(testStr);
+                    string testStr = lstOutput[lstPhysicalLst[k]];
+                    int testLine = lstPhysicalLst[k];
                     if ((testLine > thisLine) && (testLine < nextLine))
                     {
                         PhysicalDiskInfo pdInfo = new PhysicalDiskInfo();
@@ -324,7 +324,11 @@ namespace DllHealthChkMan.Contents.RaidInfo
                 foreach (PhysicalDiskInfo testVolume in testGroup.m_lstPhysicalDisk)
                 {
                     //Slot Number
-                    string testStr = lstOutput.Find(x => x.Contains("Slot " + testVolume.m_nSlotNumber));
+                    string testStr = lstOutput.Find(x => x.EndsWith("Slot " + testVolume.m_nSlotNumber));
+                    if (testStr == null)
+                    {
+                        continue;
+                    }
                     int thisLine = lstOutput.IndexOf(testStr);
                     int nextLine = GetNextNumber(dicRkoit.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);

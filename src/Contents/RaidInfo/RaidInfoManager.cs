@@ -99,11 +99,11 @@ namespace DllHealthChkMan.Contents.RaidInfo
                         foreach (ManagementObject DrObject in pmObject.GetRelated("Win32_DiskDrive"))
                         {
                             // The check is on SCSIBus and SCSITargetId, but SCSIPort is the value
-                            // read; a volume spanning several disks is added once per disk, all
-                            // entries sharing the same object that ends with the last disk's
-                            // values.
+                            // read; a volume spanning several disks is added once per disk, each
+                            // entry with that disk's values.
                             if (DrObject["SCSIBus"] != null && DrObject["SCSITargetId"] != null )
                             {
+                                diskVolumeInfo = new DiskVolumeInfo { driveVolumeName = diskVolumeInfo.driveVolumeName };
                                 diskVolumeInfo.scsiPort = Convert.ToUInt32(DrObject["SCSIPort"]);
                                 diskVolumeInfo.scsiTargetId = Convert.ToInt32(DrObject["SCSITargetId"]);
 
@@ -215,9 +215,9 @@ namespace DllHealthChkMan.Contents.RaidInfo
 
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                NVRUtil.OutputDebugString(String.Format("### DllHealthChk::RaidInfoManager::CheckTimer_Elapsed() exception - [{0}] ###\n", e.Message));
             }
         }
 
@@ -318,14 +318,13 @@ namespace DllHealthChkMan.Contents.RaidInfo
             }
 
             // Groups and disks are paired by index, which assumes both polls list them in the same
-            // order and count; a poll with fewer groups or disks throws when indexing and is
-            // swallowed by the caller.
-            for(int j=0 ; j< lstRaidDriveGroupInfo.Count ; j++)
+            // order; only the groups and disks that both polls hold are compared.
+            for(int j=0 ; j< lstRaidDriveGroupInfo.Count && j < lstCurrentRaidDriveGroupInfo.Count ; j++)
             {
                 RaidDriveGroupInfo beforeDriveGroup = lstRaidDriveGroupInfo[j];
                 RaidDriveGroupInfo currentDriveGroup = lstCurrentRaidDriveGroupInfo[j];
 
-                for (int i = 0; i < currentDriveGroup.m_lstPhysicalDisk.Count; i++)
+                for (int i = 0; i < currentDriveGroup.m_lstPhysicalDisk.Count && i < beforeDriveGroup.m_lstPhysicalDisk.Count; i++)
                 {
                     PhysicalDiskInfo before = beforeDriveGroup.m_lstPhysicalDisk[i];
                     PhysicalDiskInfo current = currentDriveGroup.m_lstPhysicalDisk[i];
@@ -349,7 +348,7 @@ namespace DllHealthChkMan.Contents.RaidInfo
 
                 }
 
-                for (int i = 0; i < currentDriveGroup.m_lstVirtualDisk.Count; i++)
+                for (int i = 0; i < currentDriveGroup.m_lstVirtualDisk.Count && i < beforeDriveGroup.m_lstVirtualDisk.Count; i++)
                 {
                     VirtualDiskInfo before = beforeDriveGroup.m_lstVirtualDisk[i];
                     VirtualDiskInfo current = currentDriveGroup.m_lstVirtualDisk[i];

@@ -165,17 +165,16 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
                 m_AvailableMemoryCounter = new PerformanceCounter("Memory", "Available MBytes");
                 m_AvailableMemoryCounter.NextValue();
 
-                // MaxCapacity is in KB, so it is divided by 1024 below. Only the first non-null
-                // array is used.
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT MaxCapacity FROM Win32_PhysicalMemoryArray");
+                // Capacity is in bytes, so it is divided twice by 1024 below. The installed
+                // modules are summed.
+                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory");
 
                 foreach (ManagementObject mo in mos.Get())
                 {
                     if (mo != null)
                     {
-                        uint nTotalMemoryKB = Convert.ToUInt32(mo.Properties["MaxCapacity"].Value);
-                        m_nTotalMemoryMB = nTotalMemoryKB / 1024;
-                        break;
+                        ulong nCapacity = Convert.ToUInt64(mo.Properties["Capacity"].Value);
+                        m_nTotalMemoryMB += (uint)(nCapacity / 1024 / 1024);
                     }
                 }
             }

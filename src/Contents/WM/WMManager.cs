@@ -23,6 +23,11 @@ namespace DllHealthChkMan.Contents.WM
         public event EventHandler Event;
 
         /// <summary>
+        /// dbch_devicetype of a logical volume; only its broadcast carries a unit mask.
+        /// </summary>
+        private const int DBT_DEVTYP_VOLUME = 0x00000002;
+
+        /// <summary>
         /// Bit mask of known fixed drives, one bit per letter with A as bit 0. It stops duplicate
         /// add or remove events.
         /// </summary>
@@ -93,7 +98,7 @@ namespace DllHealthChkMan.Contents.WM
                 DEV_BROADCAST_VOLUME dbv = new DEV_BROADCAST_VOLUME();
                 dbv = (DEV_BROADCAST_VOLUME)Marshal.PtrToStructure(msg.LParam, typeof(DEV_BROADCAST_VOLUME));
 
-                if (Event == null)
+                if (Event == null || dbv.dbcv_devicetype != DBT_DEVTYP_VOLUME)
                 {
                     return;
                 }
