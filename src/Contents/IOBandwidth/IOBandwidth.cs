@@ -350,7 +350,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                             // letters, e.g. "1 D: E:"; they are trimmed as the stored name was.
                             if (strName.Contains(lstPDriveBandwidthInfo[i].GetDriveName())
                                 && (strName.Length > 2)
-                                && strName.Trim('0','1','2','3','4','5','6','7','8','9').TrimStart().Equals(lstPDriveBandwidthInfo[i].GetDriveName()))
+                                && PDriveBandwidthInfo.ToDriveName(strName).Equals(lstPDriveBandwidthInfo[i].GetDriveName()))
                             {
                                 bFind = true;
                                 bExist[i] = true;
@@ -442,7 +442,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         {
             // Removes the leading disk number and the space after it, e.g. "0 C:" becomes "C:",
             // while the full instance name still feeds the counter.
-            driveName = name.Trim('0','1','2','3','4','5','6','7','8','9').TrimStart();
+            driveName = ToDriveName(name);
             m_performanceCounter = new PerformanceCounter("PhysicalDisk", "Disk Write Bytes/sec", name);
             m_averageCalculator = new IOAverageCalculator(defaultCycle);
             bWarningWriteBandwidthExceed = true;
@@ -466,6 +466,8 @@ namespace DllHealthChkMan.Contents.IOBandwidth
             }
         }
 
+
+        public static String ToDriveName(String name) { return name.Trim('0','1','2','3','4','5','6','7','8','9').TrimStart(); }
 
         public String GetDriveName() { return driveName; }
 
