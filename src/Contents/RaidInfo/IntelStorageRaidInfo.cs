@@ -222,8 +222,8 @@ namespace DllHealthChkMan.Contents.RaidInfo
 
                 for (; j < lstLogicalLst.Count; j++)
                 {
-                    string testStr = lstOutput[lstLogicalLst[j]];
                     int testLine = lstLogicalLst[j];
+                    string testStr = lstOutput[testLine];
                     if ((testLine > thisLine) && (testLine < nextLine))
                     {
                         if (testStr.Contains("Target Id:"))
@@ -248,8 +248,8 @@ namespace DllHealthChkMan.Contents.RaidInfo
 
                 for (; k < lstPhysicalLst.Count; k++)
                 {
-                    string testStr = lstOutput[lstPhysicalLst[k]];
                     int testLine = lstPhysicalLst[k];
+                    string testStr = lstOutput[testLine];
                     if ((testLine > thisLine) && (testLine < nextLine))
                     {
                         PhysicalDiskInfo pdInfo = new PhysicalDiskInfo();
@@ -324,12 +324,11 @@ namespace DllHealthChkMan.Contents.RaidInfo
                 foreach (PhysicalDiskInfo testVolume in testGroup.m_lstPhysicalDisk)
                 {
                     //Slot Number
-                    string testStr = lstOutput.Find(x => x.EndsWith("Slot " + testVolume.m_nSlotNumber));
-                    if (testStr == null)
+                    int thisLine = lstOutput.FindIndex(x => x.EndsWith("Slot " + testVolume.m_nSlotNumber));
+                    if (thisLine < 0)
                     {
                         continue;
                     }
-                    int thisLine = lstOutput.IndexOf(testStr);
                     int nextLine = GetNextNumber(dicRkoit.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);
                     testVolume.m_nStatus = ConvertStrToIntelPhysicalStatus(status);
