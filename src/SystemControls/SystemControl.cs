@@ -20,7 +20,7 @@ namespace DllHealthChkMan.SystemControls
     {
         private static HealthChkInputSink m_healthchkInputSink;
         private static RaidInfoManager m_RaidInfoManager;
-        private static WMManager m_WMMagager;
+        private static WMManager m_WMManager;
         private static MonitoringManager m_MonitoringManager;
         private List<string> m_lstSCSIDrive;
 
@@ -32,11 +32,11 @@ namespace DllHealthChkMan.SystemControls
             // Taking this baseline at construction lets the first OnDriveChange compare against
             // the drives present at startup.
             m_lstSCSIDrive = MSLib.Units.NVRUtil.GetCurrentSCSIDrive();
-            m_WMMagager = new WMManager();
-            m_WMMagager.Event += m_WMMagager_Event;
+            m_WMManager = new WMManager();
+            m_WMManager.Event += m_WMManager_Event;
         }
 
-        private void m_WMMagager_Event(Message msg, int driveIndex)
+        private void m_WMManager_Event(Message msg, int driveIndex)
         {
             using (EventObj eventObj = new EventObj())
             {

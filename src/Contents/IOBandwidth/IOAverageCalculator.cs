@@ -7,7 +7,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
     /// </summary>
     public sealed class IOAverageCalculator
     {
-        private int maxinumCycle;
+        private int maximumCycle;
 
         private double[] resultListWrite;
 
@@ -18,8 +18,8 @@ namespace DllHealthChkMan.Contents.IOBandwidth
 
         public IOAverageCalculator(int checkCycle)
         {
-            this.maxinumCycle = checkCycle;
-            this.resultListWrite = new double[this.maxinumCycle];
+            this.maximumCycle = checkCycle;
+            this.resultListWrite = new double[this.maximumCycle];
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         /// </summary>
         public IOAverageCalculator()
         {
-            this.maxinumCycle = 0;
+            this.maximumCycle = 0;
             this.resultListWrite = null;
         }
 
@@ -38,12 +38,12 @@ namespace DllHealthChkMan.Contents.IOBandwidth
             {
                 // The index wraps around, so once the buffer is full the oldest sample is
                 // overwritten. With 3 slots, the indexes run 0, 1, 2, 0.
-                indexWrite = (indexWrite + 1) % this.maxinumCycle;
+                indexWrite = (indexWrite + 1) % this.maximumCycle;
                 this.resultListWrite[indexWrite] = lastvalue;
 
                 // countWrite stops at capacity, so the average covers at most the last
-                // maxinumCycle samples.
-                if (countWrite < maxinumCycle)
+                // maximumCycle samples.
+                if (countWrite < maximumCycle)
                     countWrite++;
             }
             catch (System.Exception ex)

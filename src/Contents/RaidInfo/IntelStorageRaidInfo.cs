@@ -59,23 +59,23 @@ namespace DllHealthChkMan.Contents.RaidInfo
             virtualDisk.m_nUsedRatio = 40;
             raidInfo1.m_lstVirtualDisk.Add(virtualDisk);
 
-            PhysicalDiskInfo phyeDisk1 = new PhysicalDiskInfo();
-            phyeDisk1.m_nSlotNumber = 0;
-            phyeDisk1.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._OFFLINE;
+            PhysicalDiskInfo physicalDisk1 = new PhysicalDiskInfo();
+            physicalDisk1.m_nSlotNumber = 0;
+            physicalDisk1.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._OFFLINE;
             
-            PhysicalDiskInfo phyeDisk2 = new PhysicalDiskInfo();
-            phyeDisk2.m_nSlotNumber = 1;
-            phyeDisk2.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._REBUILD;
-            PhysicalDiskInfo phyeDisk3 = new PhysicalDiskInfo();
-            phyeDisk3.m_nSlotNumber = 1;
-            phyeDisk3.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._HOTSPARE;
-            PhysicalDiskInfo test = new PhysicalDiskInfo();
-            test.m_nSlotNumber = 1;
-            test.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._UNCONFIG_BAD;
-            raidInfo1.m_lstPhysicalDisk.Add(phyeDisk1);
-            raidInfo1.m_lstPhysicalDisk.Add(phyeDisk2);
-            raidInfo1.m_lstPhysicalDisk.Add(phyeDisk3);
-            raidInfo1.m_lstPhysicalDisk.Add(test);
+            PhysicalDiskInfo physicalDisk2 = new PhysicalDiskInfo();
+            physicalDisk2.m_nSlotNumber = 1;
+            physicalDisk2.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._REBUILD;
+            PhysicalDiskInfo physicalDisk3 = new PhysicalDiskInfo();
+            physicalDisk3.m_nSlotNumber = 1;
+            physicalDisk3.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._HOTSPARE;
+            PhysicalDiskInfo physicalDisk4 = new PhysicalDiskInfo();
+            physicalDisk4.m_nSlotNumber = 1;
+            physicalDisk4.m_nStatus = INTEL_RAID_PHYSICAL_STATUS._UNCONFIG_BAD;
+            raidInfo1.m_lstPhysicalDisk.Add(physicalDisk1);
+            raidInfo1.m_lstPhysicalDisk.Add(physicalDisk2);
+            raidInfo1.m_lstPhysicalDisk.Add(physicalDisk3);
+            raidInfo1.m_lstPhysicalDisk.Add(physicalDisk4);
 
             lst.Add(raidInfo1);
 
@@ -285,12 +285,12 @@ namespace DllHealthChkMan.Contents.RaidInfo
             List<string> test3 = lstOutput.FindAll(x => x.Contains("Target Id"));
             // Maps each line index that holds a "State" line, other than power state lines, so a
             // status can be found as the nearest such line after a volume or slot.
-            Dictionary<int, string> dicRkoit = new Dictionary<int, string>();
+            Dictionary<int, string> dicStateLine = new Dictionary<int, string>();
             for (int i = 0; i < lstOutput.Count; i++)
             {
                 if ((lstOutput[i] != null) && (lstOutput[i].Contains("State")) && (!lstOutput[i].Contains("Power")))
                 {
-                    dicRkoit.Add(i, lstOutput[i]);
+                    dicStateLine.Add(i, lstOutput[i]);
                 }
             }
 
@@ -314,7 +314,7 @@ namespace DllHealthChkMan.Contents.RaidInfo
                     int thisLine = lstOutput.IndexOf(testStr);
                     // With no State line after this one, Int32.MaxValue comes back and the index
                     // below throws.
-                    int nextLine = GetNextNumber(dicRkoit.Keys.ToList<int>(), thisLine);
+                    int nextLine = GetNextNumber(dicStateLine.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);
                     testVolume.m_nStatus = ConvertStrToIntelVirtualStatus(status);
                     testVolume.m_nPort = nBusNumber;
@@ -329,7 +329,7 @@ namespace DllHealthChkMan.Contents.RaidInfo
                     {
                         continue;
                     }
-                    int nextLine = GetNextNumber(dicRkoit.Keys.ToList<int>(), thisLine);
+                    int nextLine = GetNextNumber(dicStateLine.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);
                     testVolume.m_nStatus = ConvertStrToIntelPhysicalStatus(status);
                 }

@@ -74,8 +74,8 @@ namespace DllHealthChkMan.Contents.WM
             string query = string.Format("SELECT Name, DriveType " +
                       "  FROM Win32_LogicalDisk WHERE DriveType = {0}", (int)CommonLib.DRIVE_TYPE.Fixed);
 
-            ManagementObjectSearcher MOSeacher = new ManagementObjectSearcher(query);
-            ManagementObjectCollection diskInfos = MOSeacher.Get();
+            ManagementObjectSearcher MOSearcher = new ManagementObjectSearcher(query);
+            ManagementObjectCollection diskInfos = MOSearcher.Get();
     
             foreach (ManagementObject diskInfo in diskInfos)
             {
@@ -111,8 +111,8 @@ namespace DllHealthChkMan.Contents.WM
                             string query = string.Format("SELECT Name, VolumeName, Description, FreeSpace, Size, DriveType, DeviceID " +
                             "  FROM Win32_LogicalDisk WHERE Name = \"{0}\"", findDrive);
 
-                            ManagementObjectSearcher MOSeacher = new ManagementObjectSearcher(query);
-                            ManagementObjectCollection diskInfos = MOSeacher.Get();
+                            ManagementObjectSearcher MOSearcher = new ManagementObjectSearcher(query);
+                            ManagementObjectCollection diskInfos = MOSearcher.Get();
 
                             foreach (ManagementObject diskInfo in diskInfos)
                             {
