@@ -141,9 +141,9 @@ namespace DllHealthChkMan.SystemControls
             return driveIndex;
         }
 
-        public void Initialize(HealthChkInputSink m_InputSink)
+        public void Initialize(HealthChkInputSink inputSink)
         {
-            m_healthchkInputSink = m_InputSink;
+            m_healthchkInputSink = inputSink;
         }
 
         private bool IsWriteBandwidthExceed(uint writeBandwidth)

@@ -41,7 +41,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         #region Constructor 
         public IOBandwidth()
         {
-            ChkVariableFromRegistry();
+            ChkVariableFromIni();
             InitializeComponent();
             CheckTimer = new System.Threading.Timer(CheckTimer_Elapsed);
             // First sample fires after one second, then every checkInterval milliseconds, so the
@@ -55,7 +55,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
         /// non-numeric or non-positive values fall back to defaults, e.g. "5" gives a 5000 ms
         /// interval and "0" gives 1000 ms.
         /// </summary>
-        private void ChkVariableFromRegistry()
+        private void ChkVariableFromIni()
         {
             try
             {
@@ -101,7 +101,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                 // On a failure the method returns early, so whatever fields were not yet set stay
                 // zero; a zero cycle then reaches the average calculators and a zero interval
                 // reaches the timer.
-                NVRUtil.OutputDebugString(INFO, this, "### DllHealthChkMan::ChkVariableFromRegistry() failed : " + e.Message);
+                NVRUtil.OutputDebugString(INFO, this, "### DllHealthChkMan::ChkVariableFromIni() failed : " + e.Message);
                 return;
             }
         }

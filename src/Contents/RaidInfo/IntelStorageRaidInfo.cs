@@ -305,33 +305,33 @@ namespace DllHealthChkMan.Contents.RaidInfo
                 nBusNumber = Convert.ToUInt32(busStr.Split(new char[] { ' ' })[1]);
             }
 
-            foreach (RaidDriveGroupInfo testGroup in lstRaidDriveGroupInfo)
+            foreach (RaidDriveGroupInfo driveGroup in lstRaidDriveGroupInfo)
             {
-                foreach (VirtualDiskInfo testVolume in testGroup.m_lstVirtualDisk)
+                foreach (VirtualDiskInfo volume in driveGroup.m_lstVirtualDisk)
                 {
                     //Target ID
-                    string testStr = lstOutput.Find(x => x.Contains("Target Id " + testVolume.m_nTargetID));
+                    string testStr = lstOutput.Find(x => x.Contains("Target Id " + volume.m_nTargetID));
                     int thisLine = lstOutput.IndexOf(testStr);
                     // With no State line after this one, Int32.MaxValue comes back and the index
                     // below throws.
                     int nextLine = GetNextNumber(dicStateLine.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);
-                    testVolume.m_nStatus = ConvertStrToIntelVirtualStatus(status);
-                    testVolume.m_nPort = nBusNumber;
+                    volume.m_nStatus = ConvertStrToIntelVirtualStatus(status);
+                    volume.m_nPort = nBusNumber;
                 }
 
 
-                foreach (PhysicalDiskInfo testVolume in testGroup.m_lstPhysicalDisk)
+                foreach (PhysicalDiskInfo physicalDisk in driveGroup.m_lstPhysicalDisk)
                 {
                     //Slot Number
-                    int thisLine = lstOutput.FindIndex(x => x.EndsWith("Slot " + testVolume.m_nSlotNumber));
+                    int thisLine = lstOutput.FindIndex(x => x.EndsWith("Slot " + physicalDisk.m_nSlotNumber));
                     if (thisLine < 0)
                     {
                         continue;
                     }
                     int nextLine = GetNextNumber(dicStateLine.Keys.ToList<int>(), thisLine);
                     string status = GetParseStringValue(lstOutput[nextLine]);
-                    testVolume.m_nStatus = ConvertStrToIntelPhysicalStatus(status);
+                    physicalDisk.m_nStatus = ConvertStrToIntelPhysicalStatus(status);
                 }
             }
         }
@@ -340,9 +340,9 @@ namespace DllHealthChkMan.Contents.RaidInfo
         {
             DriveInfo[] drives = DriveInfo.GetDrives();
 
-            foreach (RaidDriveGroupInfo test in lstRaidDriveGroupInfo)
+            foreach (RaidDriveGroupInfo driveGroup in lstRaidDriveGroupInfo)
             {
-                foreach (VirtualDiskInfo volume in test.m_lstVirtualDisk)
+                foreach (VirtualDiskInfo volume in driveGroup.m_lstVirtualDisk)
                 {
                     // Volumes are matched to Windows drives by SCSI port and target id from the
                     // list set by SetDiskVolumeInfo; that must be set before this runs.

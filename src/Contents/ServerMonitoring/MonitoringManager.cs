@@ -140,7 +140,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
     public abstract class PerformanceMonitor
     {
         public PERFORMANCE_MONITOR_TYPE m_nType;
-        public string m_nStrName;
+        public string m_strName;
 
         public void SetType(PERFORMANCE_MONITOR_TYPE type) { m_nType = type; }
     }
@@ -154,7 +154,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         public ServerPerformanceMonitor()
         {
             SetType(PERFORMANCE_MONITOR_TYPE.SERVER);
-            m_nStrName = "Recording Server";
+            m_strName = "Recording Server";
 
             try
             {
@@ -216,7 +216,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         public AppPerformanceMonitor(string strName)
         {
             SetType(PERFORMANCE_MONITOR_TYPE.APP);
-            m_nStrName = strName;
+            m_strName = strName;
 
             try
             {
@@ -237,7 +237,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         {
             try
             {
-                appInfo.m_strName = m_nStrName;
+                appInfo.m_strName = m_strName;
                 appInfo.m_nCPU = Convert.ToUInt32(m_ProcessCPUCounter.NextValue());
                 // Bytes are divided twice by 1024 to give MB; 3,145,728 bytes becomes 3.
                 appInfo.m_nVirtualBytes = Convert.ToUInt32(m_ProcessVirtualBytesCounter.NextValue() / 1024 / 1024);
@@ -266,21 +266,21 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         public DiskPerformanceMonitor(string strName)
         {
             SetType(PERFORMANCE_MONITOR_TYPE.DISK);
-            m_nStrName = strName;
+            m_strName = strName;
 
             try
             {
-                m_DiskAvgBytesReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Read", m_nStrName);
+                m_DiskAvgBytesReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Read", m_strName);
                 m_DiskAvgBytesReadCounter.NextValue();
-                m_DiskAvgBytesWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Write", m_nStrName);
+                m_DiskAvgBytesWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Bytes/Write", m_strName);
                 m_DiskAvgBytesWriteCounter.NextValue();
-                m_DiskAvgReadQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Read Queue Length", m_nStrName);
+                m_DiskAvgReadQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Read Queue Length", m_strName);
                 m_DiskAvgReadQueueLengthCounter.NextValue();
-                m_DiskAvgWriteQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Write Queue Length", m_nStrName);
+                m_DiskAvgWriteQueueLengthCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk Write Queue Length", m_strName);
                 m_DiskAvgWriteQueueLengthCounter.NextValue();
-                m_DiskAvgSecReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Read", m_nStrName);
+                m_DiskAvgSecReadCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Read", m_strName);
                 m_DiskAvgSecReadCounter.NextValue();
-                m_DiskAvgSecWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Write", m_nStrName);
+                m_DiskAvgSecWriteCounter = new PerformanceCounter("LogicalDisk", "Avg. Disk sec/Write", m_strName);
                 m_DiskAvgSecWriteCounter.NextValue();
             }
             catch (Exception ex)
@@ -294,7 +294,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
             try
             {
                 // ':' is trimmed, so the reported name "C:" becomes "C".
-                diskInfo.m_strName = m_nStrName.Trim(':');
+                diskInfo.m_strName = m_strName.Trim(':');
                 diskInfo.m_nAvgDiskBytesRead = m_DiskAvgBytesReadCounter.NextValue();
                 diskInfo.m_nAvgDiskBytesWrite = m_DiskAvgBytesWriteCounter.NextValue();
                 diskInfo.m_nAvgDiskReadQueueLength = m_DiskAvgReadQueueLengthCounter.NextValue();
@@ -303,9 +303,9 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
                 diskInfo.m_nAvgDiskSecWrite = m_DiskAvgSecWriteCounter.NextValue();
 
                 System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
-                // First throws if no drive name contains m_nStrName. The catch below logs this,
+                // First throws if no drive name contains m_strName. The catch below logs this,
                 // leaving the space fields unchanged.
-                System.IO.DriveInfo drive = drives.First(x => x.Name.Contains(m_nStrName));
+                System.IO.DriveInfo drive = drives.First(x => x.Name.Contains(m_strName));
 
                 if (drive != null)
                 {
@@ -334,14 +334,14 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         public NicPerformanceMonitor(string strName, double nMaxSpeed)
         {
             SetType(PERFORMANCE_MONITOR_TYPE.NIC);
-            m_nStrName = strName;
+            m_strName = strName;
             m_nMaxSpeed = nMaxSpeed;
 
             try
             {
-                m_NetworkBytesSentCounter = new PerformanceCounter("Network Interface", "Bytes Sent/sec", m_nStrName);
+                m_NetworkBytesSentCounter = new PerformanceCounter("Network Interface", "Bytes Sent/sec", m_strName);
                 m_NetworkBytesSentCounter.NextValue();
-                m_NetworkBytesReceivedCounter = new PerformanceCounter("Network Interface", "Bytes Received/sec", m_nStrName);
+                m_NetworkBytesReceivedCounter = new PerformanceCounter("Network Interface", "Bytes Received/sec", m_strName);
                 m_NetworkBytesReceivedCounter.NextValue();
             }
             catch (Exception ex)
@@ -354,7 +354,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
         {
             try
             {
-                nicInfo.m_strName = m_nStrName;
+                nicInfo.m_strName = m_strName;
                 nicInfo.m_nMaxSpeed = m_nMaxSpeed;
                 nicInfo.m_nBytesSent = m_NetworkBytesSentCounter.NextValue();
                 nicInfo.m_nBytesReceived = m_NetworkBytesReceivedCounter.NextValue();
