@@ -28,7 +28,6 @@ namespace DllHealthChkMan.SystemControls
         {
             m_RaidInfoManager = new RaidInfoManager();
             m_MonitoringManager = new MonitoringManager();
-            m_lstSCSIDrive = new List<string>();
             // Taking this baseline at construction lets the first OnDriveChange compare against
             // the drives present at startup.
             m_lstSCSIDrive = MSLib.Units.NVRUtil.GetCurrentSCSIDrive();
@@ -131,14 +130,11 @@ namespace DllHealthChkMan.SystemControls
         /// </summary>
         private int GetDriveIndex(string driveName)
         {
-            int driveIndex = 0;
-
             if (driveName.Length <= 0 || driveName[1] != ':')
                 return 0;
 
             int upper = driveName[0] - 'A';
-            driveIndex += 1 << upper;
-            return driveIndex;
+            return 1 << upper;
         }
 
         public void Initialize(HealthChkInputSink inputSink)
@@ -161,8 +157,7 @@ namespace DllHealthChkMan.SystemControls
         {
             try
             {
-                RET_TYPE nRet = m_RaidInfoManager.GetAllRaidDriveGroupInfo(ref reqObj);
-                return nRet;
+                return m_RaidInfoManager.GetAllRaidDriveGroupInfo(ref reqObj);
             }
             catch (Exception ex)
             {

@@ -218,7 +218,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                       {
                           // This takes a fresh counter sample, which also moves the counter's
                           // baseline for the next timer sample.
-                          return (double)lstPDriveBandwidthInfo[driveNumber].GetWriteInfo();
+                          return lstPDriveBandwidthInfo[driveNumber].GetWriteInfo();
                       }
                       else
                       {
@@ -244,7 +244,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                 {
                     if (lstPDriveBandwidthInfo.Count > driveNumber)
                     {
-                        return (double)lstPDriveBandwidthInfo[driveNumber].GetWriteAverage();
+                        return lstPDriveBandwidthInfo[driveNumber].GetWriteAverage();
                     }
                     else
                     {
@@ -278,7 +278,7 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                     {
                         if (info.GetDriveName().Contains(drivename))
                         {
-                            return (double)info.GetWriteAverage();
+                            return info.GetWriteAverage();
                         }
                     }
                 }
@@ -338,13 +338,13 @@ namespace DllHealthChkMan.Contents.IOBandwidth
                 {
                     
                     // add new instance
-                    bool[] bExist = new bool[lstPDriveBandwidthInfo.Count()];
+                    bool[] bExist = new bool[lstPDriveBandwidthInfo.Count];
 
                     foreach (string strName in instanceNames)
                     {
                         bool bFind = false;
 
-                        for(int i = 0; i< lstPDriveBandwidthInfo.Count(); i++)
+                        for(int i = 0; i< lstPDriveBandwidthInfo.Count; i++)
                         {
                             // Counter instance names carry a disk number and a space before the
                             // letters, e.g. "1 D: E:"; they are trimmed as the stored name was.

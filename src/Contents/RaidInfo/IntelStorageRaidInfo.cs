@@ -281,8 +281,6 @@ namespace DllHealthChkMan.Contents.RaidInfo
             }
 
             string strBus = lstOutput.Find(x => x.Contains("ProductName"));
-            List<string> test2 = lstOutput.FindAll(x => x.Contains("Connector"));
-            List<string> test3 = lstOutput.FindAll(x => x.Contains("Target Id"));
             // Maps each line index that holds a "State" line, other than power state lines, so a
             // status can be found as the nearest such line after a volume or slot.
             Dictionary<int, string> dicStateLine = new Dictionary<int, string>();

@@ -61,8 +61,7 @@ namespace DllHealthChkMan.Contents.WM
                     CheckDiskChangeHandler OnEvent = new CheckDiskChangeHandler(CheckDiskChange);
                     // EndInvoke is called straight after BeginInvoke, so this blocks until the
                     // check finishes and lParam stays valid while it is read.
-                    IAsyncResult nTemp = OnEvent.BeginInvoke(msg, null, "");
-                    OnEvent.EndInvoke(nTemp);
+                    OnEvent.EndInvoke(OnEvent.BeginInvoke(msg, null, ""));
                     break;
             }
         }
@@ -95,8 +94,7 @@ namespace DllHealthChkMan.Contents.WM
         {
             try
             {
-                DEV_BROADCAST_VOLUME dbv = new DEV_BROADCAST_VOLUME();
-                dbv = (DEV_BROADCAST_VOLUME)Marshal.PtrToStructure(msg.LParam, typeof(DEV_BROADCAST_VOLUME));
+                DEV_BROADCAST_VOLUME dbv = (DEV_BROADCAST_VOLUME)Marshal.PtrToStructure(msg.LParam, typeof(DEV_BROADCAST_VOLUME));
 
                 if (Event == null || dbv.dbcv_devicetype != DBT_DEVTYP_VOLUME)
                 {
@@ -117,8 +115,7 @@ namespace DllHealthChkMan.Contents.WM
                             foreach (ManagementObject diskInfo in diskInfos)
                             {
                                 // Only local disk
-                                uint driveCode = (uint)diskInfo["DriveType"];
-                                CommonLib.DRIVE_TYPE driveType = (CommonLib.DRIVE_TYPE)driveCode;
+                                CommonLib.DRIVE_TYPE driveType = (CommonLib.DRIVE_TYPE)(uint)diskInfo["DriveType"];
 
                                 // Raises an event only for fixed drives that are not yet in the
                                 // mask, so a repeated arrival is ignored.
