@@ -41,7 +41,7 @@ namespace DllHealthChkMan.Contents.ServerMonitoring
 
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT Name FROM Win32_LogicalDisk WHERE DriveType = 3");
+                ManagementObjectSearcher mos = new ManagementObjectSearcher(string.Format("SELECT Name FROM Win32_LogicalDisk WHERE DriveType = {0}", (int)CommonLib.DRIVE_TYPE.Fixed));
 
                 foreach (ManagementObject mo in mos.Get())
                 {
