@@ -246,12 +246,11 @@ namespace DllHealthChkMan.Contents.WM
         /// </summary>
         USER = 0x0400,
 
-        //Broadcast messages.
-        BM_GETCHECK = 0x00F0,
         /// <summary>
         /// Button messages and BN notification codes. The BN values overlap the low message
         /// numbers, so compare them only as notification codes.
         /// </summary>
+        BM_GETCHECK = 0x00F0,
         BM_SETCHECK = 0x00F1,
         BM_GETSTATE = 0x00F2,
         BM_SETSTATE = 0x00F3,
@@ -273,7 +272,7 @@ namespace DllHealthChkMan.Contents.WM
         /// </summary>
         DBT_MOUSE_MOVE = 528,
         /// <summary>
-        /// Equal to MOUSEMOVE and LBUTTONDOWN respectively.
+        /// Equal to PARENTNOTIFY and LBUTTONDOWN respectively.
         /// </summary>
         DBT_MOUSE_L_CLICK = 513,
         /// <summary>
